@@ -1,0 +1,19 @@
+using System.IO;
+using Configure;
+using OfficeIntegrationServer.Uc;
+
+namespace OfficeIntegrationServer.Configuration
+{
+    /// <summary>
+    /// Provider identity shared by registration and configuration; the file name comes from the
+    /// assembly that holds OfficeIntegration.
+    /// </summary>
+    static class Defaults
+    {
+        public static ImProviderInfo ImProviderInfo { get; } =
+            new ImProviderInfo("DesktopCommunicator", 
+                    Path.GetFileName(typeof(OfficeIntegration).Assembly.Location),
+                    typeof(OfficeIntegration),
+                    "Desktop Communicator");
+    }
+}

@@ -1,0 +1,10 @@
+namespace OfficeIntegrationServer.Uc.Client
+{
+    /// <summary>
+    /// Produces the self object for the signed-in user.
+    /// </summary>
+    public interface ISelfFactory
+    {
+        OfficeSelf Create();
+    }
+}
