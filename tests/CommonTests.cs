@@ -92,7 +92,7 @@ namespace OfficeIntegration.Tests
             var runs = 0;
             var runner = new TaskRunnerFactory().Create(new RepeatActionTaskInfo(TimeSpan.FromMilliseconds(20), token => Interlocked.Increment(ref runs)));
             runner.Start();
-            Thread.Sleep(300);
+            SpinWait.SpinUntil(() => Volatile.Read(ref runs) >= 3, 5000);
             runner.Dispose();
             var afterDispose = Volatile.Read(ref runs);
             Thread.Sleep(100);
@@ -109,7 +109,8 @@ namespace OfficeIntegration.Tests
             var runner = factory.Create(new DelayedActionTaskInfo(TimeSpan.FromMilliseconds(50), token => Interlocked.Increment(ref fired)));
             runner.RunIfNotRunning();
             runner.RunIfNotRunning();
-            Thread.Sleep(300);
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref fired) > 0, 5000));
+            Thread.Sleep(200);
             Assert.Equal(1, fired);
 
             var cancelled = factory.Create(new DelayedActionTaskInfo(TimeSpan.FromMilliseconds(100), token => Interlocked.Increment(ref fired)));

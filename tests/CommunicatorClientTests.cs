@@ -13,7 +13,9 @@ namespace OfficeIntegration.Tests
     /// <summary>
     /// The communicator client over real ZeroMQ sockets against a peer that plays the communicator.
     /// One class, so its tests run one after another: the client's publisher always binds 23251.
+    /// Other classes that bind the communicator ports join the same collection.
     /// </summary>
+    [Collection("ZeroMQ ports")]
     public class CommunicatorClientTests
     {
         private const int PeerPort = 23260;

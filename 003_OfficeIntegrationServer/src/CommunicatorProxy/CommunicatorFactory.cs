@@ -8,7 +8,7 @@ namespace OfficeIntegrationServer.CommunicatorProxy
     /// </summary>
     internal class CommunicatorFactory : ICommunicatorFactory
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private readonly ICommunicatorClient originalClient;
         private readonly CommunicatorResilientProxyConfiguration resilientProxyConfiguration;

@@ -14,7 +14,7 @@ namespace OfficeIntegrationServer.CommunicatorProxy
     /// </summary>
     internal class CommunicatorResilientProxy : ICommunicatorClient
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly ICommunicatorClient targetService;
         private readonly CommunicatorResilientProxyConfiguration configuration;
         private readonly RetryPolicy<TimeoutException> retryPolicy;

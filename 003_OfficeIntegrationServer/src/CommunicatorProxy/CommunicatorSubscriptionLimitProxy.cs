@@ -17,7 +17,7 @@ namespace OfficeIntegrationServer.CommunicatorProxy
     // have not been received.
     internal class CommunicatorSubscriptionLimitProxy : ICommunicatorClient
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Requests larger than this are truncated to their first 50 entries, in the order the
         /// caller supplied.

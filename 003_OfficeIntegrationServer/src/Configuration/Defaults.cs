@@ -12,8 +12,8 @@ namespace OfficeIntegrationServer.Configuration
     {
         public static ImProviderInfo ImProviderInfo { get; } =
             new ImProviderInfo("DesktopCommunicator", 
-                    Path.GetFileName(typeof(OfficeIntegration).Assembly.Location),
-                    typeof(OfficeIntegration),
+                    Path.GetFileName(typeof(Uc.OfficeIntegration).Assembly.Location),
+                    typeof(Uc.OfficeIntegration),
                     "Desktop Communicator");
     }
 }

@@ -40,7 +40,7 @@ namespace OfficeIntegrationServer.IntegrationManager
         private const int ImProviderUpFlagValue = 2;
         private const int ImProviderDownFlagValue = 0;
 
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private readonly ImProviderInfo imProviderInfo;
         private readonly MessageBus messageBus;

@@ -8,7 +8,7 @@ using Microsoft.Office.Uc;
 using NLog;
 using OfficeIntegrationServer.Uc.Contact;
 using OfficeIntegrationServer.Utils;
-using PhoneNumberUtils = Configure.Utils.PhoneNumberUtils;
+using PhoneNumberUtils = OfficeIntegrationServer.Utils.PhoneNumberUtils;
 
 namespace OfficeIntegrationServer.Subscriptions
 {

@@ -23,7 +23,7 @@ namespace OfficeIntegrationServer.Uc
         Microsoft.Office.Uc.IUCOfficeIntegration, Microsoft.Office.Uc._IUCOfficeIntegrationEvents_Event,
         IMessageBusListener<StopRequestedMessage>
     {
-        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
         
         private readonly IClientFactory clientFactory;
         private readonly IAutomationFactory automationFactory;

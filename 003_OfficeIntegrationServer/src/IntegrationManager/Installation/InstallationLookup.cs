@@ -11,7 +11,7 @@ namespace OfficeIntegrationServer.IntegrationManager.Installation
     /// </summary>
     public static class InstallationLookup
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private static readonly string[] ApplicationProductCodes = new string[]
         {

@@ -14,7 +14,7 @@ namespace OfficeIntegrationServer.IntegrationManager.Installation
     /// </summary>
     public class InstallationManager
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private readonly ImProviderInfo imProviderInfo;
 

@@ -9,7 +9,7 @@ namespace OfficeIntegrationServer.Uc.Automation
     [ComVisible(true)]
     public class Automation : Microsoft.Office.Uc.Automation
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly AutomationContextHelper automationContextHelper;
         private readonly ICommunicatorClient communicatorClient;
 

@@ -9,7 +9,7 @@ namespace OfficeIntegrationServer.Uc.Client
     /// </summary>
     internal class ClientFactory : IClientFactory
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly Microsoft.Office.Uc.ContactManager contactManager;
         private readonly Microsoft.Office.Uc.ConversationManager conversationManager;
         private readonly ISelfFactory selfFactory;

@@ -38,7 +38,7 @@ namespace OfficeIntegrationServer.Uc.Client
     [ComSourceInterfaces(typeof(Microsoft.Office.Uc._ILyncClientEvents))]
     public class OfficeClient : LyncClient, ILyncClient
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly ISelfFactory selfFactory;
 
         /// <summary>

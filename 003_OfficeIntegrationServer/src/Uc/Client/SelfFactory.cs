@@ -7,7 +7,7 @@ namespace OfficeIntegrationServer.Uc.Client
 {
     internal class SelfFactory : ISelfFactory
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly IOfficeContactManager contactManager;
 
         public SelfFactory(IOfficeContactManager contactManager)

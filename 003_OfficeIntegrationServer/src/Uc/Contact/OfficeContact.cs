@@ -9,7 +9,6 @@ using NLog;
 using OfficeIntegration.Common.Messaging;
 using OfficeIntegrationServer.StateMonitoring.Office;
 using OfficeIntegrationServer.StateMonitoring.Office.Messages;
-using OfficeIntegrationServer.Uc.Automation.Messaging;
 using ModalityTypes = Microsoft.Office.Uc.ModalityTypes;
 using SourceNetworkType = Microsoft.Office.Uc.SourceNetworkType;
 
@@ -48,7 +47,7 @@ namespace OfficeIntegrationServer.Uc.Contact
             ContactInformationType.contactInformationType_Attribution
         };
         
-        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private readonly OfficeContactPresence presence;
         private readonly IOfficeState officeState;

@@ -31,7 +31,7 @@ namespace OfficeIntegrationServer.Uc.Contact
     [ComSourceInterfaces(typeof(Microsoft.Office.Uc._IContactManagerEvents))]
     public class OfficeContactManager : IOfficeContactManager, Microsoft.Office.Uc.ContactManager
     {
-        private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
+        private static readonly ILogger logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly ICommunicatorClient communicatorClient;
         private readonly OfficeObjectsCache<OfficeContact> contactCache;
         private readonly MessageBus messageBus;
@@ -102,8 +102,8 @@ namespace OfficeIntegrationServer.Uc.Contact
             var isKnownContact = contact?.IsKnownContact ?? false;
             var operation =
                 new CompletedAsyncOperation(isKnownContact
-                    ? OperationStatusCode.LookupSucceeded
-                    : OperationStatusCode.LookupFinishedWithNoResults);
+                    ? OperationStatusCode.Succeeded
+                    : OperationStatusCode.Failed);
             logger.Trace($"Contact {lookupString} {(isKnownContact ? "found" : "not found")}.");
             // The callback runs before the operation is returned, so Office sees the completion
             // through the callback even if it ignores the return value.

@@ -17,7 +17,7 @@ namespace OfficeIntegrationServer.Uc.Factory
     public class OfficeIntegrationFactory : IClassFactory
     {
         private readonly IWindsorContainer dependencyContainer;
-        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         public OfficeIntegrationFactory(IWindsorContainer dependencyContainer)
         {

@@ -12,7 +12,7 @@ namespace OfficeIntegrationServer.Uc.Operations
         internal CompletedAsyncOperation(OperationStatusCode resultCode)
         {
             // Stored as int because the COM interface exposes StatusCode as int. IsSucceeded
-            // compares it against Success.
+            // compares it against Succeeded.
             StatusCode = (int) resultCode;
         }
 
@@ -22,7 +22,7 @@ namespace OfficeIntegrationServer.Uc.Operations
 
         public bool IsCompleted => true;
 
-        public bool IsSucceeded => StatusCode == (int) OperationStatusCode.Success;
+        public bool IsSucceeded => StatusCode == (int) OperationStatusCode.Succeeded;
 
         /// <summary>
         /// Never cancelable, since it is already complete. CancelOperation throws.
