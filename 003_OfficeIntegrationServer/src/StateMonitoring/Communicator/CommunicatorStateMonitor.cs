@@ -88,7 +88,9 @@ namespace OfficeIntegrationServer.StateMonitoring.Communicator
 
             communicatorState = CommunicatorState.Connected;
 
-            // Each connection-up creates a new ping runner; the previous one is not disposed here.
+            // Each connection-up creates a new ping runner and stops the previous one, so only one
+            // ping loop runs and none outlives Dispose.
+            pingTaskRunner?.Dispose();
             pingTaskRunner = taskRunnerFactory.Create(new RepeatActionTaskInfo(configuration.CommunicatorPingInterval, CheckCommunicatorStateAction));
 
             // Not a true award-winning implementation, make it processed only for real need.
