@@ -47,7 +47,7 @@ public class ServerRulesTests
             Assert.Equal(new[] { 1, 9 }, up.Seen);
             Assert.Equal(new[] { 8 }, down.Seen);
             Assert.Equal(1, fake.Count("SubscribeOnCommunicatorConfiguration"));
-            ((ICommunicatorServiceNotificationsListener)monitor).OnCommunicatorConnectionUp(); // replaces the ping loop
+            ((ICommunicatorServiceNotificationsListener)monitor).OnCommunicatorConnectionUp(); // keeps the one ping loop
         }
 
         var pinged = fake.Pinged;
@@ -192,10 +192,7 @@ public class ServerRulesTests
         private readonly bool existed = Exists();
         private readonly object communicator = Get(Communicator), integration = Get(Integration);
 
-        public static object Get(string name)
-        {
-            using (var key = Registry.CurrentUser.OpenSubKey(Node)) return key?.GetValue(name);
-        }
+        public static object Get(string name) => RegistrationTests.Get(Registry.CurrentUser, Node, name);
 
         /// <summary>Stores the value, or removes it when null.</summary>
         public static void Set(string name, object value)

@@ -135,7 +135,7 @@ namespace OfficeIntegration.Common.Configuration
 
         private static bool IsSimple(Type type)
         {
-            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(TimeSpan) || type == typeof(decimal);
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(TimeSpan);
         }
     }
 }

@@ -3,8 +3,6 @@ namespace OfficeIntegration.Common.Retries
     using System;
     using System.Threading.Tasks;
 
-    using Hosting.Internal.Utils;
-
     /// <summary>
     /// Runs an asynchronous action up to the given number of attempts, waiting the delay between
     /// them. Only TException is retried; the last one, or any other exception, reaches the caller.
@@ -13,7 +11,6 @@ namespace OfficeIntegration.Common.Retries
     {
         public RetryPolicy(int attempts, TimeSpan delay)
         {
-            Guard.Positive(attempts, nameof(attempts), "At least one attempt is needed.");
             this.attempts = attempts;
             this.delay = delay;
         }

@@ -38,7 +38,7 @@ namespace OfficeIntegration.Common.Utils
         {
             Guard.NotNull(fullPath, nameof(fullPath));
             var separator = fullPath.IndexOf('\\');
-            var hiveName = separator < 0 ? fullPath : fullPath.Substring(0, separator);
+            var hiveName = fullPath.Substring(0, Math.Max(separator, 0));
             if (!Hives.TryGetValue(hiveName, out var hive))
             {
                 throw new ArgumentException($"Unknown registry hive {hiveName}.", nameof(fullPath));
@@ -46,7 +46,7 @@ namespace OfficeIntegration.Common.Utils
 
             using (var root = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
             {
-                return separator < 0 ? root.OpenSubKey(string.Empty, writable) : root.OpenSubKey(fullPath.Substring(separator + 1), writable);
+                return root.OpenSubKey(fullPath.Substring(separator + 1), writable);
             }
         }
 
@@ -57,8 +57,6 @@ namespace OfficeIntegration.Common.Utils
         {
             { "HKEY_CURRENT_USER", RegistryHive.CurrentUser },
             { "HKEY_LOCAL_MACHINE", RegistryHive.LocalMachine },
-            { "HKEY_CLASSES_ROOT", RegistryHive.ClassesRoot },
-            { "HKEY_USERS", RegistryHive.Users },
         };
 
         #endregion

@@ -88,16 +88,19 @@ namespace OfficeIntegrationServer.StateMonitoring.Communicator
 
             communicatorState = CommunicatorState.Connected;
 
-            // Each connection-up creates a new ping runner and stops the previous one, so only one
-            // ping loop runs and none outlives Dispose.
-            pingTaskRunner?.Dispose();
-            pingTaskRunner = taskRunnerFactory.Create(new RepeatActionTaskInfo(configuration.CommunicatorPingInterval, CheckCommunicatorStateAction));
+            // Only the first connection-up creates the ping runner; later ones find it pinging, so
+            // one ping loop runs and Dispose stops it.
+            var pingRunning = pingTaskRunner != null;
+            pingTaskRunner = pingTaskRunner ?? taskRunnerFactory.Create(new RepeatActionTaskInfo(configuration.CommunicatorPingInterval, CheckCommunicatorStateAction));
 
             // Not a true award-winning implementation, make it processed only for real need.
             // At this moment we are sure connection to server is fully working vs at establishing state when connection is not fully completed.
             communicatorClient.SubscribeOnCommunicatorConfiguration();
 
-            pingTaskRunner.Start();
+            if (!pingRunning)
+            {
+                pingTaskRunner.Start();
+            }
         }
 
         void ICommunicatorServiceNotificationsListener.OnConfigurationChanged(CommunicatorLoggingConfiguration configuration)
