@@ -1,9 +1,11 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunicationContract.Exceptions;
 using CommunicationContract.Model;
 using Communicator;
+using Communicator.Model.Commands;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZeroMQ;
@@ -93,6 +95,37 @@ namespace OfficeIntegration.Tests
                 Assert.IsType<TimeoutException>(error.InnerException);
                 Assert.False(Result(health));
             }
+        }
+
+        [Fact]
+        public void Connect_binds_the_publisher_port_once_its_holder_lets_go()
+        {
+            using (var holder = new ZContext())
+            using (var peer = new Peer())
+            {
+                var busy = new ZSocket(holder, ZSocketType.PUB);
+                Assert.True(busy.Bind("tcp://127.0.0.1:23251", out var error), $"bind: {error}");
+                Task.Delay(300).ContinueWith(_ => busy.Dispose());
+                var client = peer.ConnectClient();
+                client.Chat("alice@example.com");
+                peer.Expect(@"{""command"":""chat"",""email"":""alice@example.com""}");
+            }
+        }
+
+        [Fact]
+        public void Dispose_lets_the_send_loop_end_before_the_socket_goes()
+        {
+            var publisher = new Communicator.Publisher.Publisher();
+            Z85.CurveKeypair(out var publicKey, out var secretKey);
+            publisher.Start(23251, publicKey, secretKey);
+            for (var i = 0; i < 20000; i++)
+            {
+                publisher.SendCommand(new HealthCommand());
+            }
+
+            publisher.Dispose();
+            var loop = (Task)publisher.GetType().GetField("publishMessageTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(publisher);
+            Assert.Equal(TaskStatus.Canceled, loop.Status); // ended by cancellation, not by a send on a disposed socket
         }
 
         private static T Result<T>(Task<T> task)

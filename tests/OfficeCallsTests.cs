@@ -190,7 +190,7 @@ public class OfficeCallsTests
     [Fact]
     public void JobIntegrationObject()
     {
-        using (var server = new Server())
+        using (var server = new Server(typeof(IUCOfficeIntegration).GUID)) // as Outlook asks
         {
             var office = server.Integration;
             Assert.Equal("<authenticationinfo>", office.GetAuthenticationInfo("15.0.0.0"));
@@ -297,7 +297,7 @@ public class OfficeCallsTests
             Thread.Sleep(100);
             var calls = server.Fake.Calls.ToDictionary(c => c.Call, c => c.At - start);
             Assert.Equal(new[] { "CallContact b@x.com", "CallPhoneNumber +15550102", "Chat a@x.com", "VideoCall c@x.com" }, calls.Keys.OrderBy(c => c));
-            Assert.All(calls.Where(c => !c.Key.StartsWith("Video")), c => Assert.True(c.Value >= 250, $"{c.Key} after {c.Value} ms"));
+            Assert.All(calls, c => Assert.True(c.Value >= 250, $"{c.Key} after {c.Value} ms"));
         }
     }
 
@@ -353,15 +353,15 @@ public class OfficeCallsTests
         public readonly IWindsorContainer Container = new WindsorContainer().AddMessageBus().AddTaskRunnerFactory();
         public readonly UCOfficeIntegration Integration;
 
-        public Server()
+        public Server(Guid? iid = null)
         {
             Container.Register(Component.For<ICommunicatorClient>().Instance(Fake).Named("Communicator.CommunicatorClient"));
             Container.AddOfficeIntegration();
             using (new ProviderKey()) // the configuration is built while the factory resolves
             {
                 ProviderKey.Set(ProviderKey.Communicator, "dummy-communicator-key");
-                var iidIUnknown = new Guid("00000000-0000-0000-C000-000000000046");
-                Assert.Equal(0, new OfficeIntegrationFactory(Container).CreateInstance(IntPtr.Zero, ref iidIUnknown, out var pointer));
+                var riid = iid ?? new Guid("00000000-0000-0000-C000-000000000046"); // IUnknown
+                Assert.Equal(0, new OfficeIntegrationFactory(Container).CreateInstance(IntPtr.Zero, ref riid, out var pointer));
                 Integration = (UCOfficeIntegration)Marshal.GetObjectForIUnknown(pointer);
                 Marshal.Release(pointer);
             }

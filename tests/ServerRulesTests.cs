@@ -53,6 +53,17 @@ public class ServerRulesTests
         var pinged = fake.Pinged;
         Thread.Sleep(200); // no ping loop outlives Dispose
         Assert.InRange(fake.Pinged, pinged, pinged + 1);
+
+        // A connection-up that arrives as Start registers cancels the failure timer.
+        var early = new FakeCommunicator { UpWhenListened = true };
+        var earlyBus = new MessageBus();
+        var earlyDown = Listen<CommunicatorDownMessage>(earlyBus);
+        using (var monitor = NewMonitor(early, earlyBus, new FakeLog(), 100))
+        {
+            monitor.Start();
+            Thread.Sleep(300);
+            Assert.Equal(0, earlyDown.Count);
+        }
     }
 
     [Fact]
@@ -103,6 +114,13 @@ public class ServerRulesTests
         Assert.Single(fake.Calls);
         proxy.SubscribeOnContactUpdates(new[] { "a@x.com" });
         Assert.True(SpinWait.SpinUntil(() => fake.Calls.Count == 2, 5000));
+
+        fake.SubscribeFailures.Enqueue(new TimeoutException());
+        proxy.SubscribeOnContactUpdates(new[] { "b@x.com" });
+        Assert.True(SpinWait.SpinUntil(() => fake.Calls.Count == 3, 5000)); // this one fails
+        Thread.Sleep(100);
+        proxy.SubscribeOnContactUpdates(new[] { "b@x.com" });
+        Assert.True(SpinWait.SpinUntil(() => fake.Calls.Count == 4, 5000), "a repeat after a failure is sent again");
     }
 
     [Fact]
@@ -222,14 +240,17 @@ public class ServerRulesTests
 
     /// <summary>
     /// The communicator at the ICommunicatorClient boundary: records each command with the
-    /// time it arrived, keeps the listeners, answers pings and Me from scripts (then succeeds)
-    /// and GetContact from Contacts (ContactNotFoundException otherwise).
+    /// time it arrived, keeps the listeners, answers pings, Me and subscriptions from scripts
+    /// (then succeeds) and GetContact from Contacts (ContactNotFoundException otherwise).
+    /// UpWhenListened reports connection-up as a service listener is added.
     /// </summary>
     internal sealed class FakeCommunicator : ICommunicatorClient
     {
         public readonly ConcurrentQueue<(string Call, long At)> Calls = new ConcurrentQueue<(string, long)>();
         public readonly ConcurrentQueue<bool?> Pings = new ConcurrentQueue<bool?>(); // null: the ping throws
         public readonly ConcurrentQueue<Exception> MeFailures = new ConcurrentQueue<Exception>();
+        public readonly ConcurrentQueue<Exception> SubscribeFailures = new ConcurrentQueue<Exception>();
+        public bool UpWhenListened;
         public readonly Dictionary<string, Capability[]> Contacts = new Dictionary<string, Capability[]>(StringComparer.OrdinalIgnoreCase);
         public int Pinged;
         private readonly Stopwatch clock = Stopwatch.StartNew();
@@ -242,10 +263,20 @@ public class ServerRulesTests
         public int Count(string call) => Calls.Count(c => c.Call.StartsWith(call, StringComparison.Ordinal));
         public void AddListener(ICommunicatorNotificationsListener listener) => ContactListener = listener;
         public void RemoveListener(ICommunicatorNotificationsListener listener) => ContactListener = null;
-        public void AddListener(ICommunicatorServiceNotificationsListener listener) => ServiceListener = listener;
+        public void AddListener(ICommunicatorServiceNotificationsListener listener)
+        {
+            ServiceListener = listener;
+            if (UpWhenListened) listener.OnCommunicatorConnectionUp();
+        }
+
         public void RemoveListener(ICommunicatorServiceNotificationsListener listener) => ServiceListener = null;
         public void Connect() => Record("Connect");
-        public void SubscribeOnContactUpdates(string[] emails) => Record("Subscribe " + string.Join(",", emails));
+        public void SubscribeOnContactUpdates(string[] emails)
+        {
+            Record("Subscribe " + string.Join(",", emails));
+            if (SubscribeFailures.TryDequeue(out var failure)) throw failure;
+        }
+
         public void CallPhoneNumber(string phoneNumber) => Record("CallPhoneNumber " + phoneNumber);
         public void Chat(string contactEmail) => Record("Chat " + contactEmail);
         public void VideoCall(string contactEmail) => Record("VideoCall " + contactEmail);

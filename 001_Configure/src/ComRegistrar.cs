@@ -106,9 +106,8 @@ namespace Configure
             // The "B" format gives the braced GUID, for example
             // {xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}, as COM expects.
             var clsIdPath = $@"Software\Classes\CLSID\{type.GUID:B}";
-            var classPath = type.FullName;
-            // Deletes the full-name key even when a ProgIdAttribute gave the type a different
-            // ProgID at registration.
+            // The ProgID that registration wrote: a ProgIdAttribute's value, else the full name.
+            var classPath = type.GetCustomAttributes<ProgIdAttribute>(false).FirstOrDefault()?.Value ?? type.FullName;
             var progIdPath = $@"Software\Classes\{classPath}";
 
             using (var registryKey32 = RegistryKey.OpenBaseKey(registryHive, RegistryView.Registry32))

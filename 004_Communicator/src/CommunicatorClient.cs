@@ -39,25 +39,37 @@ namespace Communicator
         public void AddListener(ICommunicatorNotificationsListener listener)
         {
             Guard.NotNull(listener, nameof(listener));
-            listeners.Add(listener);
+            lock (listeners)
+            {
+                listeners.Add(listener);
+            }
         }
 
         public void RemoveListener(ICommunicatorNotificationsListener listener)
         {
             Guard.NotNull(listener, nameof(listener));
-            listeners.Remove(listener);
+            lock (listeners)
+            {
+                listeners.Remove(listener);
+            }
         }
 
         public void AddListener(ICommunicatorServiceNotificationsListener listener)
         {
             Guard.NotNull(listener, nameof(listener));
-            serviceNotificationsListeners.Add(listener);
+            lock (serviceNotificationsListeners)
+            {
+                serviceNotificationsListeners.Add(listener);
+            }
         }
 
         public void RemoveListener(ICommunicatorServiceNotificationsListener listener)
         {
             Guard.NotNull(listener, nameof(listener));
-            serviceNotificationsListeners.Remove(listener);
+            lock (serviceNotificationsListeners)
+            {
+                serviceNotificationsListeners.Remove(listener);
+            }
         }
 
         /// <summary>
@@ -236,7 +248,7 @@ namespace Communicator
         {
             // Snapshot first, because AddListener and RemoveListener can change the set from other
             // threads while notifications are delivered.
-            var listenersCopy = listeners.ToArray();
+            var listenersCopy = Snapshot(listeners);
             foreach (var listener in listenersCopy)
             {
                 try
@@ -252,7 +264,7 @@ namespace Communicator
 
         private void NotifyListenersCommunicatorUp()
         {
-            var listenersCopy = serviceNotificationsListeners.ToArray();
+            var listenersCopy = Snapshot(serviceNotificationsListeners);
             foreach (var listener in listenersCopy)
             {
                 try
@@ -268,7 +280,7 @@ namespace Communicator
 
         private void NotifyListenersCommunicatorDown()
         {
-            var listenersCopy = serviceNotificationsListeners.ToArray();
+            var listenersCopy = Snapshot(serviceNotificationsListeners);
             foreach (var listener in listenersCopy)
             {
                 try
@@ -288,8 +300,9 @@ namespace Communicator
         }
 
         /// <summary>
-        /// Every attempt uses the same fixed port. Only "address in use" errors are retried, with
-        /// no delay between them. Other bind errors propagate on the first attempt. With
+        /// Every attempt uses the same fixed port, which the communicator expects. Only "address in
+        /// use" errors are retried, after ConnectAttemptsInterval, so a port that its holder
+        /// releases meanwhile is bound. Other bind errors propagate on the first attempt. With
         /// ConnectAttempts at zero or below, the loop never runs, so no endpoint is set and no
         /// exception is thrown.
         /// </summary>
@@ -317,17 +330,24 @@ namespace Communicator
                     {
                         throw;
                     }
+
+                    Thread.Sleep(configuration.Connection.ConnectAttemptsInterval);
                 }
             }
         }
 
         /// <summary>
-        /// Swaps in a fresh subscriber. Timeouts call this to reconnect. If another thread replaced
-        /// the subscriber first, the exchange fails and this attempt's instance is discarded
-        /// instead.
+        /// Swaps in a fresh subscriber. Timeouts call this to reconnect, and after Dispose it does
+        /// nothing. If another thread replaced the subscriber first, the exchange fails and this
+        /// attempt's instance is discarded instead.
         /// </summary>
         private void ConnectSubscriber()
         {
+            if (disposed)
+            {
+                return;
+            }
+
             logger.Debug("Creating new communication subscriber.");
 
             var existingSubscriber = subscriber;
@@ -337,8 +357,8 @@ namespace Communicator
                 // The old subscriber is disposed only after the new one is published, so
                 // notifications stop arriving on the stale socket.
                 existingSubscriber?.Dispose();
-                subscriber.AddListener(this);
-                subscriber.Connect(
+                newSubscriber.AddListener(this);
+                newSubscriber.Connect(
                     configuration.Connection.CommunicatorPort,
                     ZContext.Encoding.GetBytes(configuration.Connection.CommunicatorPublicKey),
                     publicKey, 
@@ -384,8 +404,7 @@ namespace Communicator
 
         private void NotifyListenersNewConfiguration(ConfigurationNotification configurationNotification)
         {
-            // This iterates the live set without the snapshot the other notifiers take.
-            foreach (var serviceListener in serviceNotificationsListeners)
+            foreach (var serviceListener in Snapshot(serviceNotificationsListeners))
             {
                 try
                 {
@@ -580,6 +599,17 @@ namespace Communicator
                     // Nothing to do here.
                 }
             });
+        }
+
+        /// <summary>
+        /// Copies a listener set under its lock, which AddListener and RemoveListener also take.
+        /// </summary>
+        private static T[] Snapshot<T>(HashSet<T> set)
+        {
+            lock (set)
+            {
+                return set.ToArray();
+            }
         }
 
         private static readonly ILogger logger = LogManager.GetCurrentClassLogger();

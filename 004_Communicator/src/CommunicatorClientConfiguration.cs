@@ -19,6 +19,10 @@ namespace Communicator
         /// Number of bind attempts on the fixed publisher port. Must be at least 1.
         /// </summary>
         public int ConnectAttempts { get; set; } = 10;
+        /// <summary>
+        /// Wait before the next bind attempt when the port is in use.
+        /// </summary>
+        public TimeSpan ConnectAttemptsInterval { get; set; } = TimeSpan.FromMilliseconds(500);
     }
 
     public class CommunicatorClientTimeoutsConfiguration

@@ -27,7 +27,6 @@ namespace OutlookStandIn
         private const string OfficeFolder = "/opt/office/root/Office16/";
         private const string TypeLibKey = @"TypeLib\{B9AA1F11-F480-4054-A84E-B5D9277E40A8}\1.0\0";
         private const string StopEventName = "OutlookIntegrationServer_{E5B12CAD-3A89-4EDE-9B97-7B1BE28B2E7E}_Stop";
-        private static readonly Guid IID_IUnknown = new Guid("00000000-0000-0000-C000-000000000046");
         private static readonly Guid IID_IClassFactory = new Guid("00000001-0000-0000-C000-000000000046");
 
         private delegate int CoGetClassObjectFn(ref Guid clsid, uint context, IntPtr serverInfo, ref Guid iid, out IntPtr result);
@@ -189,9 +188,9 @@ namespace OutlookStandIn
         {
             var vtable = Marshal.ReadIntPtr(classObject);
             var createInstance = Marshal.GetDelegateForFunctionPointer<CreateInstanceFn>(Marshal.ReadIntPtr(vtable, 3 * IntPtr.Size));
-            var riid = IID_IUnknown;
+            var riid = typeof(IUCOfficeIntegration).GUID; // Outlook asks for its interface
             var hr = createInstance(classObject, IntPtr.Zero, ref riid, out var pointer);
-            Console.WriteLine($"CreateInstance(IID_IUnknown) -> 0x{hr:X8}, object 0x{pointer.ToInt64():X}");
+            Console.WriteLine($"CreateInstance(IID_IUCOfficeIntegration) -> 0x{hr:X8}, object 0x{pointer.ToInt64():X}");
             if (hr != 0 || pointer == IntPtr.Zero) return null;
             var obj = Marshal.GetObjectForIUnknown(pointer);
             Marshal.Release(pointer);

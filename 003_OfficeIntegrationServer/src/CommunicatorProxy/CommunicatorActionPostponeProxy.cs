@@ -7,8 +7,8 @@ using CommunicationContract.Model;
 namespace OfficeIntegrationServer.CommunicatorProxy
 {
     /// <summary>
-    /// Decorator that delays call, phone and chat commands by ActionPostpone before passing them
-    /// on; every other member forwards at once.
+    /// Decorator that delays call, phone, chat and video commands by ActionPostpone before passing
+    /// them on; every other member forwards at once.
     /// </summary>
     internal class CommunicatorActionPostponeProxy : ICommunicatorClient
     {
@@ -80,11 +80,9 @@ namespace OfficeIntegrationServer.CommunicatorProxy
             targetService.SubscribeOnContactUpdates(emails);
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void VideoCall(string contactEmail)
         {
-            // Video calls are forwarded immediately, not postponed like the other commands.
-            targetService.VideoCall(contactEmail);
+            ScheduleAction(() => targetService.VideoCall(contactEmail));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -196,7 +196,8 @@ namespace OfficeIntegrationServer.CommunicatorProxy
                 }
                 else
                 {
-                    logger.Trace("Subscribing on " + String.Join(", ", requestedSubscription) + ".");
+                    var subscription = requestedSubscription;
+                    logger.Trace("Subscribing on " + String.Join(", ", subscription) + ".");
 
                     // Flags are cleared before subscribing so a request arriving during the call
                     // starts a fresh wait task.
@@ -205,13 +206,14 @@ namespace OfficeIntegrationServer.CommunicatorProxy
 
                     try
                     {
-                        targetService.SubscribeOnContactUpdates(requestedSubscription);
+                        targetService.SubscribeOnContactUpdates(subscription);
                     }
                     catch (Exception ex)
                     {
                         // Failures are logged and swallowed because nobody observes this
-                        // background task.
+                        // background task. The failed set is forgotten, so a repeat is sent again.
                         logger.Error(ex, "Failed to subscribe.");
+                        Interlocked.CompareExchange(ref requestedSubscription, null, subscription);
                     }
 
                     return;

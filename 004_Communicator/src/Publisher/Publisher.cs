@@ -41,13 +41,12 @@ namespace Communicator.Publisher
             {
                 disposed = true;
                 cancellationTokenSource.Cancel();
+                // The loop may still be sending: the socket is disposed only after it has ended.
                 publishMessageTask?.ContinueWith(_ =>
                 {
                     cancellationTokenSource.Dispose();
                     queueNotEmptyEvent.Dispose();
-                });
-                // The socket is disposed right after cancellation, while the loop may still be
-                // sending on it.
+                }).Wait();
                 socket?.Dispose();
                 context.Dispose();
             }

@@ -76,13 +76,15 @@ namespace Communicator.Subscriber
         }
 
         /// <summary>
-        /// Not locked. Adding a listener while the loop enumerates the list would throw inside
-        /// NotifyListeners.
+        /// Locked, and the loop notifies a copy, so a listener can be added during a notification.
         /// </summary>
         public void AddListener(ISubscriberNotificationListener listener)
         {
             CheckForDisposed();
-            listeners.Add(listener);
+            lock (syncObject)
+            {
+                listeners.Add(listener);
+            }
         }
 
         private void CheckForDisposed()
@@ -164,7 +166,13 @@ namespace Communicator.Subscriber
         private void NotifyListeners(CommunicatorNotification notification)
         {
             var stopwatch = Stopwatch.StartNew();
-            foreach (var listener in listeners)
+            ISubscriberNotificationListener[] listenersCopy;
+            lock (syncObject)
+            {
+                listenersCopy = listeners.ToArray();
+            }
+
+            foreach (var listener in listenersCopy)
             {
                 try
                 {

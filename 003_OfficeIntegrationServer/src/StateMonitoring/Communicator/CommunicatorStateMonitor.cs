@@ -134,18 +134,18 @@ namespace OfficeIntegrationServer.StateMonitoring.Communicator
         }
 
         /// <summary>
-        /// Registers before the timeout starts, so a connection-up that arrives quickly can still
-        /// cancel the failure timer.
+        /// Starts the failure timer before it registers, so a connection-up that arrives at once
+        /// finds the timer and cancels it.
         /// </summary>
         public void Start()
         {
             CheckForDisposed();
-            communicatorClient.AddListener(this);
 
             communicatorState = CommunicatorState.Connecting;
 
             notifyCommunicationEstablishFailedTaskRunner = taskRunnerFactory.Create(new DelayedActionTaskInfo(configuration.ConnectionEstablishTimeout, NotifyCommunicationEstablishFailed));
             notifyCommunicationEstablishFailedTaskRunner.RunIfNotRunning();
+            communicatorClient.AddListener(this);
         }
 
         /// <summary>

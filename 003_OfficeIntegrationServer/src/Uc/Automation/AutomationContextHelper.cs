@@ -33,7 +33,7 @@ namespace OfficeIntegrationServer.Uc.Automation
             }
 
             var types = contextTypes?.Select(c => c.ToString()) ?? Enumerable.Empty<string>();
-            var data = contextData?.Select(c => c.ToString()) ?? Enumerable.Empty<string>();
+            var data = contextData?.Select(c => c?.ToString()) ?? Enumerable.Empty<string>();
             var t = string.Join(", ", types);
             var d = string.Join(", ", data);
 

@@ -38,7 +38,7 @@ namespace OfficeIntegrationServer.Uc.Factory
 
                 //See for the right to marshal is requested:
                 //https://blogs.msdn.microsoft.com/oldnewthing/20181130-00/?p=100335/
-                if (riid != typeof(OfficeIntegration).GUID //Requested IUCOfficeIntegration?
+                if (riid != typeof(Microsoft.Office.Uc.IUCOfficeIntegration).GUID //Requested IUCOfficeIntegration?
                     && riid != new Guid("00020400-0000-0000-C000-000000000046") //Requested IDispatch?
                     && riid != new Guid("00000000-0000-0000-C000-000000000046")) //Requested IUnknown?
                 {
