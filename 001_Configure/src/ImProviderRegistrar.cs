@@ -70,10 +70,8 @@ namespace Configure
         {
             logger.Info($"Checking whether IM provider {providerInfo.ApplicationName} enabled.");
 
-            var result = false;
-
             var currentProvider = GetCurrentImProvider();
-            result = string.Equals(currentProvider
+            var result = string.Equals(currentProvider
                     , providerInfo.ApplicationName
                     , StringComparison.OrdinalIgnoreCase);
 
@@ -151,7 +149,7 @@ namespace Configure
             {
                 if (currentUserRoot != null)
                 {
-                    using (var imProviderKey = GeCurrentUserImProviderKey(providerInfo))
+                    using (var imProviderKey = GetCurrentUserImProviderKey(providerInfo))
                     {
                         imProviderKey.SetValue(@"ProcessId", processId, RegistryValueKind.DWord);
                     }
@@ -167,7 +165,7 @@ namespace Configure
             Guard.NotNull(providerInfo, nameof(providerInfo));
             logger.Info($"Setting Im Provider {providerInfo.ApplicationName} UpAndRunning flag to {value}.");
 
-            using (var imProviderKey = GeCurrentUserImProviderKey(providerInfo))
+            using (var imProviderKey = GetCurrentUserImProviderKey(providerInfo))
             {
                 imProviderKey.SetValue(@"UpAndRunning", value, RegistryValueKind.DWord);
             }
@@ -194,21 +192,21 @@ namespace Configure
                     {
                         logger.Info($"Previous IM provider was {previousImProvider}.");
                         SetCustomProperty(PreviousImProviderValueName, previousImProvider);
-                        logger.Info($"Previous IM provider saved.");
+                        logger.Info("Previous IM provider saved.");
                     }
                 }
                 else
                 {
-                    logger.Info($"Previous IM provider absent.");
+                    logger.Info("Previous IM provider absent.");
                 }
 
                 logger.Info($"Setting current IM provider to {providerInfo.ApplicationName}.");
                 SetCurrentImProvider(providerInfo.ApplicationName);
-                logger.Info($"IM provider set.");
+                logger.Info("IM provider set.");
             }
             else
             {
-                logger.Info($"Need no to change IM provider.");
+                logger.Info("Need no to change IM provider.");
             }
         }
 
@@ -272,7 +270,7 @@ namespace Configure
 
         private static string GetCurrentImProvider()
         {
-            logger.Info($"Getting current IM provider.");
+            logger.Info("Getting current IM provider.");
 
             using (var root = GetCurrentUserImProviderRoot())
             {
@@ -299,7 +297,7 @@ namespace Configure
 
         private static RegistryKey GetCurrentUserImProviderRoot()
         {
-            logger.Info($"Retrieving user IM providers root registry key.");
+            logger.Info("Retrieving user IM providers root registry key.");
             // Registry.CurrentUser is a shared static key.
             using (var root = Registry.CurrentUser)
             {
@@ -307,7 +305,7 @@ namespace Configure
             }
         }
 
-        private static RegistryKey GeCurrentUserImProviderKey(ImProviderInfo providerInfo)
+        private static RegistryKey GetCurrentUserImProviderKey(ImProviderInfo providerInfo)
         {
             logger.Info($"Retrieving user IM provider {providerInfo.ApplicationName} registry key.");
             using (var root = GetCurrentUserImProviderRoot())
@@ -326,7 +324,7 @@ namespace Configure
             using (var machineRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
             {
                 var result = machineRoot.OpenSubKey(ImProvidersRegistryKeyPath, forceCreate);
-                if (result == null & forceCreate)
+                if (result == null && forceCreate)
                 {
                     result = machineRoot.OpenOrCreate(ImProvidersRegistryKeyPath);
                 }
@@ -342,9 +340,7 @@ namespace Configure
 
             using (var root = GetCurrentUserImProviderRoot())
             {
-                // The second argument is the default returned when the value is missing, which is
-                // then not a string, so the result is null.
-                var result = root.GetValue(propertyName, RegistryValueKind.String) as string;
+                var result = root.GetValue(propertyName) as string;
                 logger.Info($"Custom property {propertyName} value is {result}.");
                 return result;
             }

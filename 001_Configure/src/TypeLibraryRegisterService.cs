@@ -212,7 +212,7 @@ namespace Configure
         private static readonly string TypeLibraryX86PathLastFragment = Path.Combine("TypeLibrary", "x86", TypeLibraryFileName);
         private static readonly string TypeLibraryX64PathLastFragment = Path.Combine("TypeLibrary", "x64", TypeLibraryFileName);
         private static readonly string typeLibraryPathX86 = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), TypeLibraryX86PathLastFragment);
-        private static readonly string typeLibraryPathX64 = System.IO.Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), TypeLibraryX64PathLastFragment);
+        private static readonly string typeLibraryPathX64 = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), TypeLibraryX64PathLastFragment);
         private static readonly string typeLibraryRegistryKeyTemplate = @"TypeLib\{B9AA1F11-F480-4054-A84E-B5D9277E40A8}\1.0\0";
         private static readonly ILogger logger = LogManager.GetCurrentClassLogger();
 
