@@ -21,7 +21,7 @@ namespace CommunicationContract
         void Connect();
         Task<CommunicatorContact> Me();
         /// <summary>
-        /// The name ContactNotFoundException suggests it for unknown uris.
+        /// Fails with ContactNotFoundException when the communicator knows no contact with this uri.
         /// </summary>
         Task<CommunicatorContact> GetContact(string uri);
         void SubscribeOnContactUpdates(string[] emails);
