@@ -180,7 +180,7 @@ namespace OfficeIntegrationServer.CommunicatorProxy
 
         private void WaitAndSubscribe()
         {
-            logger.Trace($"Subscribe wait barrier task started.");
+            logger.Trace("Subscribe wait barrier task started.");
             while (!disposed)
             {
                 TimeSpan sinceCall = DateTime.Now - this.subscribeRequestedLastTime;

@@ -1,6 +1,5 @@
 using System.IO;
 using Configure;
-using OfficeIntegrationServer.Uc;
 
 namespace OfficeIntegrationServer.Configuration
 {

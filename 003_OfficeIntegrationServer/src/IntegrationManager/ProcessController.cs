@@ -19,7 +19,7 @@ namespace OfficeIntegrationServer.IntegrationManager
         private readonly EventWaitHandle processStoppedSignalEvent;
         private readonly EventWaitHandle internalStopSignal = new ManualResetEvent(false);
 
-        private static NLog.ILogger logger = NLog.LogManager.GetCurrentClassLogger();
+        private static ILogger logger = NLog.LogManager.GetCurrentClassLogger();
 
         public ProcessController()
         {

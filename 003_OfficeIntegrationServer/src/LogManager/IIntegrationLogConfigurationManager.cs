@@ -1,5 +1,3 @@
-using NLog;
-
 namespace OfficeIntegrationServer.LogManager
 {
     /// <summary>

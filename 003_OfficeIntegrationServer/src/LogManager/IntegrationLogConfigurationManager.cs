@@ -20,7 +20,6 @@ namespace OfficeIntegrationServer.LogManager
 
             foreach (var rule in NLog.LogManager.Configuration.LoggingRules)
             {
-                // set 1,1 level differently
                 if (!level.Equals(NLog.LogLevel.Trace))
                 {
                     // Disables everything below the chosen level, e.g. Info gives Trace through

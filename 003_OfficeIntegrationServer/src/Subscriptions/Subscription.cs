@@ -8,7 +8,6 @@ using Microsoft.Office.Uc;
 using NLog;
 using OfficeIntegrationServer.Uc.Contact;
 using OfficeIntegrationServer.Utils;
-using PhoneNumberUtils = OfficeIntegrationServer.Utils.PhoneNumberUtils;
 
 namespace OfficeIntegrationServer.Subscriptions
 {

@@ -1,7 +1,3 @@
-using Microsoft.Win32;
-using NLog;
-using OfficeIntegration.Common.Utils;
-
 namespace OfficeIntegrationServer.IntegrationManager.Installation
 {
     /// <summary>

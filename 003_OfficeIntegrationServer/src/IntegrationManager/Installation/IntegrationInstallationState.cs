@@ -35,12 +35,12 @@ namespace OfficeIntegrationServer.IntegrationManager.Installation
         {
             get
             {
-                bool requireAdministratorActionRequired = !ImProviderRegisteredForAllUsers;
+                bool administratorActionRequired = !ImProviderRegisteredForAllUsers;
 
-                requireAdministratorActionRequired |= !TypeRegistered &&
-                                                      CommunicatorInstallationKind == CommunicatorInstallationKind.AllUsers;
+                administratorActionRequired |= !TypeRegistered &&
+                                               CommunicatorInstallationKind == CommunicatorInstallationKind.AllUsers;
 
-                return requireAdministratorActionRequired;
+                return administratorActionRequired;
             }
         }
 
@@ -48,11 +48,11 @@ namespace OfficeIntegrationServer.IntegrationManager.Installation
         {
             get
             {
-                bool requireAdministratorActionRequired =
+                bool userActionRequired =
                     !TypeRegistered &&
                     CommunicatorInstallationKind == CommunicatorInstallationKind.PerUser;
 
-                return requireAdministratorActionRequired;
+                return userActionRequired;
             }
         }
 
@@ -64,11 +64,11 @@ namespace OfficeIntegrationServer.IntegrationManager.Installation
         {
             get
             {
-                bool requireAdministratorActionRequired = ImProviderRegisteredForAllUsers;
-                requireAdministratorActionRequired |= TypeRegistered;
-                requireAdministratorActionRequired &= CommunicatorInstallationKind == CommunicatorInstallationKind.AllUsers;
+                bool administratorActionRequired = ImProviderRegisteredForAllUsers;
+                administratorActionRequired |= TypeRegistered;
+                administratorActionRequired &= CommunicatorInstallationKind == CommunicatorInstallationKind.AllUsers;
 
-                return requireAdministratorActionRequired;
+                return administratorActionRequired;
             }
         }
 
@@ -80,14 +80,14 @@ namespace OfficeIntegrationServer.IntegrationManager.Installation
         {
             get
             {
-                bool requireAdministratorActionRequired = TypeRegistered
-                                                          && CommunicatorInstallationKind == CommunicatorInstallationKind.PerUser;
+                bool userActionRequired = TypeRegistered
+                                          && CommunicatorInstallationKind == CommunicatorInstallationKind.PerUser;
 
-                requireAdministratorActionRequired |= ImProviderEnabled;
+                userActionRequired |= ImProviderEnabled;
 
-                requireAdministratorActionRequired |= OurTypeLibRegistered;
+                userActionRequired |= OurTypeLibRegistered;
 
-                return requireAdministratorActionRequired;
+                return userActionRequired;
             }
         }
 

@@ -33,13 +33,13 @@ namespace OfficeIntegrationServer.Uc.Automation
             // return a window.
             switch (conversationModes)
             {
-                case (Microsoft.Office.Uc.AutomationModalities) 1:
+                case Microsoft.Office.Uc.AutomationModalities.automationModality_InstantMessage:
                     StartChat(participantUris, contextTypes, contextData);
                     break;
-                case (Microsoft.Office.Uc.AutomationModalities) 2:
+                case Microsoft.Office.Uc.AutomationModalities.automationModality_Audio:
                     StartCall(participantUris, contextTypes, contextData);
                     break;
-                case (Microsoft.Office.Uc.AutomationModalities) 4:
+                case Microsoft.Office.Uc.AutomationModalities.automationModality_Video:
                     StartVideoCall(participantUris, contextTypes, contextData);
                     break;
             }

@@ -25,7 +25,6 @@ using _ILyncClientEvents_OnNotificationReceivedEventHandler =
     Microsoft.Office.Uc._ILyncClientEvents_OnNotificationReceivedEventHandler;
 using _ILyncClientEvents_OnSignInDelayedEventHandler = Microsoft.Office.Uc._ILyncClientEvents_OnSignInDelayedEventHandler;
 using _ILyncClientEvents_OnStateChangedEventHandler = Microsoft.Office.Uc._ILyncClientEvents_OnStateChangedEventHandler;
-using _Self = Microsoft.Office.Uc.Self;
 
 namespace OfficeIntegrationServer.Uc.Client
 {

@@ -13,7 +13,7 @@ using OfficeIntegrationServer.Utils;
 using CommunicatorContact = CommunicationContract.Model.CommunicatorContact;
 using ContactSubscription = Microsoft.Office.Uc.ContactSubscription;
 using SearchProviderStatusType = Microsoft.Office.Uc.SearchProviderStatusType;
-using __IContactsAndGroupsCallback = Microsoft.Office.Uc._IContactsAndGroupsCallback;
+using _IContactsAndGroupsCallback = Microsoft.Office.Uc._IContactsAndGroupsCallback;
 using _IContactManagerEvents_OnGroupAddedEventHandler =
     Microsoft.Office.Uc._IContactManagerEvents_OnGroupAddedEventHandler;
 using _IContactManagerEvents_OnGroupRemovedEventHandler =
@@ -95,7 +95,7 @@ namespace OfficeIntegrationServer.Uc.Contact
             object contactsAndGroupsCallback = null, object state = null)
         {
             logger.Trace($"Looking up for contact with {lookupString} and state {state}.");
-            var callback = contactsAndGroupsCallback as __IContactsAndGroupsCallback;
+            var callback = contactsAndGroupsCallback as _IContactsAndGroupsCallback;
             // A null result from a non-email string makes isKnownContact false, so the lookup
             // reports no results rather than failing.
             var contact = (OfficeContact) GetContactByUri(lookupString);
@@ -167,7 +167,7 @@ namespace OfficeIntegrationServer.Uc.Contact
         private OfficeContact BuildContact(string uri) =>
             new OfficeContact(uri, this, officeState, messageBus);
 
-        private void InvokeOnLookupCallback(__IContactsAndGroupsCallback callback,
+        private void InvokeOnLookupCallback(_IContactsAndGroupsCallback callback,
             Microsoft.Office.Uc.AsynchronousOperation operation)
         {
             // Skips the callback while Office is down, since calling back into a stopped COM
