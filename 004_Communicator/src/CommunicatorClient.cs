@@ -16,7 +16,6 @@ using Communicator.Subscriber;
 using Hosting.Internal.Utils;
 using NLog;
 using ZeroMQ;
-using ICommunicatorNotificationsListener = CommunicationContract.ICommunicatorNotificationsListener;
 
 namespace Communicator
 {

@@ -91,17 +91,16 @@ namespace Communicator.Publisher
                 // event again, or is picked up in this same pass, so none is stranded.
                 queueNotEmptyEvent.Reset();
 
-                while (commandQueue.TryDequeue(out var notification))
+                while (commandQueue.TryDequeue(out var command))
                 {
-                    socket.SendFrame(new ZFrame(notification));
-                    logger.Debug($"Command {notification} send.");
+                    socket.SendFrame(new ZFrame(command));
+                    logger.Debug($"Command {command} send.");
                 }
             }
         }
 
         private void CreateSocket(int port, byte[] publicKey, byte[] secretKey)
         {
-            ZError error = null;
             var endpoint = $"tcp://127.0.0.1:{port}";
             var newSocket = new ZSocket(context, ZSocketType.PUB);
             newSocket.CurvePublicKey = publicKey;
@@ -109,7 +108,7 @@ namespace Communicator.Publisher
             // This side acts as the CURVE server, so the communicator's subscriber must use this
             // public key as its server key.
             newSocket.CurveServer = true;
-            newSocket.Bind(endpoint, out error);
+            newSocket.Bind(endpoint, out var error);
             if (!(error is null))
             {
                 logger.Error($"Error {error.Name} during binding endpoint {endpoint} with message {error.Text}");
