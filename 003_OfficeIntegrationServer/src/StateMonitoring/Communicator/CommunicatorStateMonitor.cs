@@ -88,17 +88,15 @@ namespace OfficeIntegrationServer.StateMonitoring.Communicator
 
             communicatorState = CommunicatorState.Connected;
 
-            // Only the first connection-up creates the ping runner; later ones find it pinging, so
-            // one ping loop runs and Dispose stops it.
-            var pingRunning = pingTaskRunner != null;
-            pingTaskRunner = pingTaskRunner ?? taskRunnerFactory.Create(new RepeatActionTaskInfo(configuration.CommunicatorPingInterval, CheckCommunicatorStateAction));
-
             // Not a true award-winning implementation, make it processed only for real need.
             // At this moment we are sure connection to server is fully working vs at establishing state when connection is not fully completed.
             communicatorClient.SubscribeOnCommunicatorConfiguration();
 
-            if (!pingRunning)
+            // Only the first connection-up creates and starts the ping runner; later ones find it
+            // pinging, so one ping loop runs and Dispose stops it.
+            if (pingTaskRunner == null)
             {
+                pingTaskRunner = taskRunnerFactory.Create(new RepeatActionTaskInfo(configuration.CommunicatorPingInterval, CheckCommunicatorStateAction));
                 pingTaskRunner.Start();
             }
         }
