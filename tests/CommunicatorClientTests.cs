@@ -91,7 +91,7 @@ namespace OfficeIntegration.Tests
             {
                 var me = client.Me();
                 var health = client.IsCommunicatorConnected();
-                var error = Assert.Throws<AggregateException>(() => me.Wait(10000));
+                var error = Assert.Throws<AggregateException>(() => me.Wait(5000));
                 Assert.IsType<TimeoutException>(error.InnerException);
                 Assert.False(Result(health));
             }

@@ -351,18 +351,19 @@ namespace Communicator
 
             var existingSubscriber = subscriber;
             var newSubscriber = new Subscriber.Subscriber();
+            // Set up before it is published: once published, a concurrent call may dispose it.
+            newSubscriber.AddListener(this);
+            newSubscriber.Connect(
+                configuration.Connection.CommunicatorPort,
+                ZContext.Encoding.GetBytes(configuration.Connection.CommunicatorPublicKey),
+                publicKey, 
+                secretKey
+            );
             if (ReferenceEquals(Interlocked.CompareExchange(ref subscriber, newSubscriber, existingSubscriber), existingSubscriber))
             {
                 // The old subscriber is disposed only after the new one is published, so
                 // notifications stop arriving on the stale socket.
                 existingSubscriber?.Dispose();
-                newSubscriber.AddListener(this);
-                newSubscriber.Connect(
-                    configuration.Connection.CommunicatorPort,
-                    ZContext.Encoding.GetBytes(configuration.Connection.CommunicatorPublicKey),
-                    publicKey, 
-                    secretKey
-                );
             }
             else
             {
